@@ -119,12 +119,10 @@ namespace ValnoRel.RightPairs
                         l.Add(s, inst);
                 }
                 agent.AddCrossPairs(l);
+                parent.DispMessage("Pair added.");
+                dtInsts.Clear();
+                txtInst.Text = "";
             }
-            // Runs on every path, including too few instruments or a declined prompt, so the list
-            // is cleared either way.
-            parent.DispMessage("Pair added.");
-            dtInsts.Clear();
-            txtInst.Text = "";
         }
 
         private void txtInst_KeyPress(object sender, KeyPressEventArgs e)

@@ -326,6 +326,46 @@ namespace ValnoRel.RightPairs
 
             worker.DoWork += new DoWorkEventHandler(worker_DoWork);
             worker.WorkerSupportsCancellation = true;
+
+            components = new Container();
+            Timer scheduleTimer = new Timer(components);
+            scheduleTimer.Interval = 60000;
+            scheduleTimer.Tick += new EventHandler(scheduleTimer_Tick);
+            scheduleTimer.Start();
+        }
+
+        private DateTime lastScheduledRun = DateTime.MinValue;
+
+        private void scheduleTimer_Tick(object sender, EventArgs e)
+        {
+            RunSchedule(DateTime.Now);
+        }
+
+        /// <summary>
+        /// With Automatic Update ticked, starts AutoUpdate at the hour set and, when the interval
+        /// is not 0, every interval hours after it that day; at most once in an hour.
+        /// </summary>
+        public bool RunSchedule(DateTime now)
+        {
+            int hour = (int)numHour.Value;
+            int interval = (int)numInterval.Value;
+            DateTime thisHour = now.Date.AddHours(now.Hour);
+            if (!chkAutoUpdate.Checked || thisHour == lastScheduledRun || now.Hour < hour)
+                return false;
+            if (now.Hour != hour && (interval == 0 || (now.Hour - hour) % interval != 0))
+                return false;
+            lastScheduledRun = thisHour;
+            AutoUpdate();
+            return true;
+        }
+
+        private void Settings_Changed(object sender, EventArgs e)
+        {
+            KeyValueConfigurationCollection settings = parent.config.AppSettings.Settings;
+            settings["isAutoUpdate"].Value = chkAutoUpdate.Checked.ToString();
+            settings["autoUpdateHour"].Value = numHour.Value.ToString();
+            settings["autoUpdateInterval"].Value = numInterval.Value.ToString();
+            settings["isCheckAdjClose"].Value = chkAdjClose.Checked.ToString();
         }
 
         private void yahoo_GotQuote(object sender, GotQuoteEventArgs e)
@@ -386,6 +426,11 @@ namespace ValnoRel.RightPairs
                 config.AppSettings.Settings["isCheckAdjClose"].Value);
             dtpStart.Value = DateTime.Today.AddMonths(-1);
             dtpEnd.Value = DateTime.Today;
+            // Written back once loaded, so the settings hold at the next start.
+            chkAutoUpdate.CheckedChanged += new EventHandler(Settings_Changed);
+            numHour.ValueChanged += new EventHandler(Settings_Changed);
+            numInterval.ValueChanged += new EventHandler(Settings_Changed);
+            chkAdjClose.CheckedChanged += new EventHandler(Settings_Changed);
         }
 
         private void RefreshControls()

@@ -34,15 +34,17 @@ namespace ValnoRel.RightPairs
         public DataSeries GetBasketSeries(Basket basket)
         {
             DataSeries basketSeries = new DataSeries();
-            // Common dates are computed before the loop loads missing series, so a basket whose
-            // series are not yet cached yields an empty result.
+            // Missing series are loaded before the common dates are taken.
+            foreach (string code in basket.Keys)
+            {
+                if (!ContainsKey(code)) Add(code, agent.GetDataSeries(code));
+            }
             DateCollection commonDates = GetCommonDates(basket.Keys);
             foreach (DateTime date in commonDates)
             {
                 double price = 0;
                 foreach (string code in basket.Keys)
                 {
-                    if (!ContainsKey(code)) Add(code, agent.GetDataSeries(code));
                     price += this[code][date] * basket[code];
                 }
                 basketSeries.Add(date, price);

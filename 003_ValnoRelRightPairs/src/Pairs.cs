@@ -120,6 +120,9 @@ namespace ValnoRel.RightPairs
                 CalculationResult correr = Calculation.Correlation(valuePairs, valueType, startDate, NoOfData, out a, out b);
                 if (correr.ContainsKey(Measurement.Covariance)) ret.Add(Measurement.Covariance, correr[Measurement.Covariance]);
                 if (correr.ContainsKey(Measurement.Correlation)) ret.Add(Measurement.Correlation, correr[Measurement.Correlation]);  
+                ret.DataPoints = correr.DataPoints;
+                ret.valueType = correr.valueType;
+                ret.isDataLengthError = correr.isDataLengthError;
             }
 
             return ret;

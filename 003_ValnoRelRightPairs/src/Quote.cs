@@ -49,6 +49,18 @@ namespace ValnoRel.RightPairs
         }
     }
 
+    public class Ticker
+    {
+        public string Code;
+        public string Name;
+
+        public Ticker(string code, string name)
+        {
+            Code = code;
+            Name = name;
+        }
+    }
+
     public class HistoricalQuote
     {
         public DateTime Time;

@@ -336,15 +336,15 @@ namespace ValnoRel.RightPairs
 			}
 		}
 		/// <summary>
-		/// Reads instrument rows through the analysis connection string, even though the instrument
-		/// table belongs to the value data setup. A duplicate code throws from Add.
+		/// Reads instrument rows through the price database connection, where the value data setup
+		/// keeps the instrument table. A duplicate code throws from Add.
 		/// </summary>
 		public void RefreshInsts()
 		{
 			if(m_Insts==null)
 				m_Insts = new InstList();
 			m_Insts.Clear();
-			SqlConnection instCon = GetRpConn();
+			SqlConnection instCon = GetDataConn();
 			SqlCommand scInst = new SqlCommand();
 			scInst.Connection = instCon;
 			string csInst = instTable.GetSelectString();
@@ -408,7 +408,7 @@ namespace ValnoRel.RightPairs
 		}
 
 		/// <summary>
-		/// Each row is labelled as Correlation whatever measureid is passed.
+		/// Each row is labelled with the measureid passed.
 		/// </summary>
 		public PairMeasurementCollection GetResult(Pair pair, DateTime date, int noOfData, int measureid, int valuetypeid)
 		{
@@ -427,7 +427,7 @@ namespace ValnoRel.RightPairs
 			
 			while(ddr.Read())
 			{
-				PairMeasurement pmt = new PairMeasurement(pair,date,Measurement.Correlation,noOfData,(double)ddr["resultvalue"]);
+				PairMeasurement pmt = new PairMeasurement(pair,date,(Measurement)measureid,noOfData,(double)ddr["resultvalue"]);
 				pmc.Add(pmt);
 			}
 			rpCon.Close();
@@ -466,7 +466,7 @@ namespace ValnoRel.RightPairs
 				// Each row needs its own lookup and connection, and GetPair throws if the pair is
 				// missing.
 				Pair pair = GetPair((string)ddr["inst1"],(string)ddr["inst2"]);
-				PairMeasurement pmt = new PairMeasurement(pair,(DateTime)ddr["resultdate"],Measurement.Correlation,(int)ddr["resultdays"],(double)ddr["resultvalue"]);
+				PairMeasurement pmt = new PairMeasurement(pair,(DateTime)ddr["resultdate"],measureid,(int)ddr["resultdays"],(double)ddr["resultvalue"]);
 				pmc.Add(pmt);
 			}
 			rpCon.Close();
@@ -477,8 +477,8 @@ namespace ValnoRel.RightPairs
 
 		/// <summary>
 		/// Rows are dates and columns are window lengths. For example, minDate 1 Jan to maxDate 11
-		/// Jan gives maxX 10, covering 1 to 10 Jan, and nod 20..22 gives maxY 3. A result dated on
-		/// maxDate, or with a time part, has no row index and throws.
+		/// Jan gives maxX 11, covering 1 to 11 Jan, and nod 20..22 gives maxY 3. A result with a
+		/// time part has no row index and throws.
 		/// </summary>
 		public PairMeasurementMatrix GetResultMatrix(Pair pair, DateTime minDate, DateTime maxDate, int noOfData1, int noOfData2)
 		{
@@ -486,7 +486,7 @@ namespace ValnoRel.RightPairs
 			SqlCommand rpInsts = new SqlCommand();
 			rpInsts.Connection = rpCon;
 			TimeSpan ts = maxDate - minDate;
-			int maxX = ts.Days;
+			int maxX = ts.Days+1;
 			int maxY = noOfData2-noOfData1+1;
 			PairMeasurementMatrix pmm= new PairMeasurementMatrix(maxX,maxY,pair);
 			Object[] dates = new object[maxX];
@@ -738,6 +738,11 @@ namespace ValnoRel.RightPairs
 		public PairCollection GetPairList(bool activeOnly)
 		{
             PairCollection plc = new PairCollection();
+			foreach(Pair p in pairs.Values)
+			{
+				if(!activeOnly || p.IsActive)
+					plc.Add(p.Id,p);
+			}
 			return plc;
 		}
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Math;
+using ValnoRel.Mathematics;
 
 namespace ValnoRel.RightPairs
 {
@@ -69,9 +69,9 @@ namespace ValnoRel.RightPairs
             // The window starts at index f; for endIndex 9 and noOfData 5, entries 5 through 9 are
             // used.
             int f = endIndex - noOfData + 1;
-            DateTime firstDate = Keys[0];
-            // The very first entry seeds the previous values; with f = 0 the first return is
-            // log(1) = 0 or 0.
+            DateTime firstDate = Keys[f > 0 ? f - 1 : 0];
+            // The entry just before the window seeds the previous values; with f = 0 the first
+            // return is log(1) = 0 or 0.
             double lastV1 = this[firstDate].Value1;
             double lastV2 = this[firstDate].Value2;
 

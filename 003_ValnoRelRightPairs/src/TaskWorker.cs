@@ -3,7 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
 using System.Data.SqlTypes;
-using Math;
+using ValnoRel.Mathematics;
 
 namespace ValnoRel.RightPairs
 {
@@ -159,6 +159,52 @@ namespace ValnoRel.RightPairs
                 cmd.ExecuteNonQuery();
             }
 
+        }
+
+        /// <summary>
+        /// Claims one queued job and computes it: for every date of the pair's value pairs within
+        /// the job's range and every window noOfData1, noOfData1+increment, ... up to noOfData2,
+        /// the result goes to UpdateResult; then the job is marked done. A job that throws is
+        /// reported and left unfinished. Returns false when no job was claimed.
+        /// </summary>
+        public bool DoNextJob()
+        {
+            Job job = new Job();
+            try
+            {
+                job = GetJob();
+                if (job.jobId == 0) return false;
+                Pair pair;
+                // The agent's pairs, series and shared commands are used by one worker at a time.
+                lock (agent)
+                {
+                    pair = agent.GetPair(job.pairid);
+                    if (pair == null)
+                    {
+                        agent.RefreshPairs();
+                        pair = agent.GetPair(job.pairid);
+                    }
+                    pair.RefreshData(agent.Data);
+                }
+                MeasureCollection measures = new MeasureCollection();
+                measures.Add((Measurement)job.measure);
+                foreach (DateTime d in pair.GetValuePairs().Keys)
+                {
+                    if (d < job.startDate || d > job.endDate) continue;
+                    for (int n = job.noOfData1; n <= job.noOfData2; n += job.increment)
+                    {
+                        CalculationResult result = pair.Calculate(measures, (ValueType)job.valueTypeid, d, n);
+                        if (!result.isError) UpdateResult(pair, result, d, n);
+                    }
+                }
+                JobDone(job);
+            }
+            catch (Exception e)
+            {
+                TaskMessageEventArgs ea = new TaskMessageEventArgs(agent, Id, "Task " + Id + " job " + job.jobId + " error: " + e.Message);
+                if (TaskMessage != null) TaskMessage(this, ea);
+            }
+            return job.jobId != 0;
         }
 
         /// <summary>
