@@ -46,8 +46,8 @@ create table result (
 );
 
 create table inst (
-    code nvarchar(50) not null primary key,
-    name nvarchar(200) not null
+    instcode nvarchar(50) not null primary key,
+    instname nvarchar(200) not null
 );
 
 create table quote (
