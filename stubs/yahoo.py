@@ -17,7 +17,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlencode, urlsplit
 
 HERE = os.path.dirname(os.path.abspath(__file__))
-LOOKUP_PAGE = 3
+LOOKUP_PAGE = 2
 QUOTE_PAGE = 66
 
 
