@@ -321,12 +321,12 @@ namespace ValnoRel.RightPairs
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
             this.dgInst.AutoGenerateColumns = false;
+            // Rows come from the pattern only; Mono's grid would take the last row for the new row.
+            this.dgInst.AllowUserToAddRows = false;
             this.dgInst.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.dgInst.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
             this.instcodeDataGridViewTextBoxColumn,
             this.instnameDataGridViewTextBoxColumn});
-            this.dgInst.DataMember = "Table1";
-            this.dgInst.DataSource = this.dsInsts;
             this.dgInst.Location = new System.Drawing.Point(3, 89);
             this.dgInst.Name = "dgInst";
             this.dgInst.RowTemplate.Height = 24;
@@ -403,6 +403,9 @@ namespace ValnoRel.RightPairs
             ((System.ComponentModel.ISupportInitialize)(this.dgInst)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dsInsts)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dtInsts)).EndInit();
+            // Bound once the data set holds the table: Mono adds it at EndInit and binds at once.
+            this.dgInst.DataMember = "Table1";
+            this.dgInst.DataSource = this.dsInsts;
             this.ResumeLayout(false);
 
         }

@@ -64,7 +64,10 @@ namespace ValnoRel.RightPairs
         private delegate void DispMessageDelegate(string s);
         public void DispMessage(string msg)
         {
-            // Agent and task messages come from worker threads as well as the UI thread.
+            // Agent and task messages come from worker threads as well as the UI thread; once the
+            // window is closed they are dropped.
+            if (IsDisposed)
+                return;
             if (statusStrip1.InvokeRequired)
             {
                 statusStrip1.BeginInvoke(new DispMessageDelegate(DispMessage), new object[] { msg });
