@@ -35,10 +35,7 @@ namespace ValnoRel.RightPairs
         {
             DataSeries basketSeries = new DataSeries();
             // Missing series are loaded before the common dates are taken.
-            foreach (string code in basket.Keys)
-            {
-                if (!ContainsKey(code)) Add(code, agent.GetDataSeries(code));
-            }
+            foreach (string code in basket.Keys) GetDataSeries(code);
             DateCollection commonDates = GetCommonDates(basket.Keys);
             foreach (DateTime date in commonDates)
             {
