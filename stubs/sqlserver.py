@@ -217,7 +217,7 @@ def read_param(r):
         raw = None if n == 0xFFFFFFFF else r.take(n)
     else:
         raise ValueError('parameter type 0x%02X is not supported' % t)
-    if raw is None or (t != 0x1F and len(raw) == 0 and t not in (0xA7, 0xAF, 0xE7, 0xEF, 0x63, 0x23)):
+    if raw is None or (len(raw) == 0 and t not in (0xA7, 0xAF, 0xE7, 0xEF, 0x63, 0x23)):
         return name, None
     if t in (0xE7, 0xEF, 0x63):
         return name, raw.decode('utf-16-le')
