@@ -172,24 +172,30 @@ namespace ValnoRel.RightPairs.Tests
         [Fact]
         public void ProjectConfigurationIsReadFromArgumentsAndSavedProjectLoadsAgain()
         {
-            RPConfig config = new RPConfig("Data Source=x", 2, ValueType.ArithmeticReturn, Measurement.Covariance, ExternalQuoteSource.Yahoo, 120,
-                "Prices", "Data Source=y", "inst", "code", "name", "", "quote", "code", "date", "value");
-            Assert.Equal("Data Source=x", config.Rpdb.connectionString);
+            RPConfig config = new RPConfig("Data Source=x;Password=a&b<\"c", 2, ValueType.ArithmeticReturn, Measurement.Covariance, ExternalQuoteSource.Yahoo, 120,
+                "Prices", "Data Source=y", "inst", "code", "name", "code <> 'X'", "quote", "code", "date", "value");
+            Assert.Equal("Data Source=x;Password=a&b<\"c", config.Rpdb.connectionString);
             Assert.Equal(2, config.preference.worker);
             Assert.Equal(ValueType.ArithmeticReturn, config.preference.valueType);
             Assert.Equal(120, config.preference.noOfData);
             ValueData vd = config.ValueDatas["Prices"];
-            Assert.Equal("select code,name from inst", vd.instTable.GetSelectString());
+            Assert.Equal("select code,name from inst where code <> 'X'", vd.instTable.GetSelectString());
             Assert.Equal("date", vd.valueTable.dateField.name);
 
-            RPAgent agent = Stand.Agent("save");
+            // A project file may hold comments; the project is saved as it stands now.
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(Stand.ProjectXml("save").Replace("<Preference>", "<!-- preferences --><Preference><!-- workers -->"));
+            RPAgent agent = new RPAgent(doc);
+            agent.config.preference.noOfData = 90;
+            agent.valueData.instTable.where.condition = "instcode <> 'X'";
             string file = Path.GetTempFileName();
             agent.SaveProject(file);
-            XmlDocument doc = new XmlDocument();
+            doc = new XmlDocument();
             doc.Load(file);
             RPAgent again = new RPAgent(doc);
             Assert.Equal(agent.config.Rpdb.connectionString, again.config.Rpdb.connectionString);
-            Assert.Equal(60, again.config.preference.noOfData);
+            Assert.Equal(90, again.config.preference.noOfData);
+            Assert.Equal("select instcode,instname from inst where instcode <> 'X'", again.valueData.instTable.GetSelectString());
             File.Delete(file);
         }
     }

@@ -1,6 +1,8 @@
 using System;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Xml;
 
 namespace ValnoRel.RightPairs.Tests
@@ -35,6 +37,23 @@ namespace ValnoRel.RightPairs.Tests
             agent.RefreshInsts();
             for (int i = 0; i < values.Length; i++)
                 agent.AddQuote(code, new DateTime(2026, 1, 1).AddDays(i), values[i]);
+        }
+
+        /// <summary>
+        /// Runs the action with the thread's culture set to the one named.
+        /// </summary>
+        public static void InCulture(string name, Action action)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         public static object Scalar(RPAgent agent, string sql)

@@ -44,6 +44,18 @@ namespace ValnoRel.RightPairs.Tests
             Assert.Equal(expected[Measurement.Correlation], rows[13].Item4, 12);
             Assert.Equal(1, (int)Stand.Scalar(agent, "select count(*) from job where finishtime is not null"));
             Assert.Equal(0, agent.GetRPDBStatus().jobsDoing);
+
+            // A culture that writes 08.01.2026 and 0,5 queues and stores jobs all the same.
+            Stand.InCulture("de-DE", () =>
+            {
+                agent.AddJob(Measurement.Correlation, (int)ValueType.LogarithmicReturn, 'A', D0.AddDays(7), D0.AddDays(7), 3, 3, 1);
+                Assert.True(worker.DoNextJob());
+            });
+            rows = Results(agent);
+            Assert.Equal(16, rows.Count);
+            Assert.Equal(Tuple.Create(D0.AddDays(7), 3), Tuple.Create(rows[15].Item1, rows[15].Item2));
+            expected = pair.Calculate(new MeasureCollection { Measurement.Correlation }, ValueType.LogarithmicReturn, D0.AddDays(7), 3);
+            Assert.Equal(expected[Measurement.Correlation], rows[15].Item4, 12);
         }
 
         [Fact]

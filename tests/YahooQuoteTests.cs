@@ -8,6 +8,7 @@ namespace ValnoRel.RightPairs.Tests
     /// <summary>
     /// Runs against the Yahoo Finance stand-in, reached through http_proxy.
     /// </summary>
+    [Collection("Yahoo stand-in")]
     public class YahooQuoteTests
     {
         [Fact]
@@ -50,8 +51,14 @@ namespace ValnoRel.RightPairs.Tests
             Assert.Equal(461.03, q.AdjClose);
             Assert.Equal(452.37, q.Open);
             Assert.Equal(3494821, q.Volume);
+            // Prices are read the same under a culture that writes 461,03.
+            Stand.InCulture("de-DE", () => q = yahoo.GetHistoricalData(new Ticker("MSFT", ""), q.Time, q.Time)[q.Time]);
+            Assert.Equal(461.03, q.AdjClose);
 
+            // A range with no quotes is asked for three times.
+            pages = 0;
             Assert.Empty(yahoo.GetHistoricalData(new Ticker("NONE", ""), new DateTime(2026, 6, 1), new DateTime(2026, 6, 30)));
+            Assert.Equal(3, pages);
         }
     }
 }

@@ -179,25 +179,26 @@ namespace ValnoRel.RightPairs
             Uri uri = new Uri(String.Concat("http://finance.yahoo.com/q/hp?s=", ticker.Code, "&a=", mm1.ToString("00"), "&b=", startDate.Day.ToString("00"), "&c=", startDate.Year.ToString("0000"), "&d=", mm2.ToString("00"), "&e=", endDate.Day.ToString("00"), "&f=", endDate.Year.ToString("0000"), "&g=d"));
             bool stop = false;
 
-            while (!stop && m-- > 0 && noQuote == 0)
+            while (m-- > 0 && noQuote == 0)
             {
                 WebClient c = new WebClient();
+                stop = false;
                 while (!stop)
                 {
                     MessageEvent(this, "Getting " + uri.AbsoluteUri);
                     string s = c.DownloadString(uri);
 
-                    // Numbers are parsed with the current culture while dates use en-US.
+                    // Numbers and dates are parsed in en-US, whatever the current culture.
                     foreach (Match q in reQuote.Matches(s))
                     {
                         HistoricalQuote quote = new HistoricalQuote();
                         quote.Time = DateTime.Parse(q.Groups["date"].Value, cul);
-                        quote.Open = Double.Parse(q.Groups["open"].Value);
-                        quote.High = Double.Parse(q.Groups["high"].Value);
-                        quote.Low = Double.Parse(q.Groups["low"].Value);
-                        quote.Close = Double.Parse(q.Groups["close"].Value);
-                        quote.Volume = Double.Parse(q.Groups["volume"].Value);
-                        quote.AdjClose = Double.Parse(q.Groups["adjclose"].Value);
+                        quote.Open = Double.Parse(q.Groups["open"].Value, cul);
+                        quote.High = Double.Parse(q.Groups["high"].Value, cul);
+                        quote.Low = Double.Parse(q.Groups["low"].Value, cul);
+                        quote.Close = Double.Parse(q.Groups["close"].Value, cul);
+                        quote.Volume = Double.Parse(q.Groups["volume"].Value, cul);
+                        quote.AdjClose = Double.Parse(q.Groups["adjclose"].Value, cul);
 
                         // A date already present keeps its first quote and raises no event.
                         if (!ret.ContainsKey(quote.Time))
@@ -218,6 +219,7 @@ namespace ValnoRel.RightPairs
                     else if (mn.Groups["url"].Value.Length > 0) uri = new Uri(uri, mn.Groups["url"].Value.Replace("&amp;", "&"));
                     else stop = true;
                 }
+                c.Dispose();
             }
             return ret;
         }
@@ -298,7 +300,7 @@ namespace ValnoRel.RightPairs
                 }
 
                 // The site codes the type as a single letter and the market as US or ALL.
-                Uri uri = new Uri("http://finance.yahoo.com/lookup?s=" + name + "&t=" + t + "&m=" + m);
+                Uri uri = new Uri("http://finance.yahoo.com/lookup?s=" + HttpUtility.UrlEncode(name) + "&t=" + t + "&m=" + m);
                 bool stop = false;
                 WebClient c = new WebClient();
 

@@ -32,6 +32,8 @@ namespace ValnoRel.RightPairs
 		SqlCommand cmdData = new SqlCommand();
 		SqlCommand cmdRp = new SqlCommand();
 		string csData="";
+		// A fixed culture keeps the date text the same whatever the host's regional settings are.
+		CultureInfo ci = new CultureInfo("en-us");
 		/// <summary>
 		/// Only the first entry of config.ValueDatas is used. An empty list throws a configuration
 		/// error, and then no connection is opened and no agent row is written.
@@ -64,11 +66,9 @@ namespace ValnoRel.RightPairs
 				dataConn = GetDataConn();
 				if(dataConn==null)
 				{
+					rpConn.Close();
 					throw new Exception("Data database connection error!");
 				}
-				// A fixed culture keeps the date text the same whatever the host's regional
-				// settings are.
-				CultureInfo ci = new CultureInfo("en-us");
 				cmdRp.Connection = rpConn;
 				cmdData.Connection = dataConn;
 				cmdRp.CommandText = "insert into agent (agentmachine,agentstarttime,agentlastactive,agentisactive) values ('"+System.Environment.MachineName+"','"+dt.ToString(ci)+"','"+dt.ToString(ci)+"',1)";
@@ -169,12 +169,11 @@ namespace ValnoRel.RightPairs
 				return DeleteQuote(i,startDate,endDate);
 		}
 		/// <summary>
-		/// Both date bounds are inclusive. They are written as short-date text in the current
-		/// culture, so the database has to parse them with the same date order.
+		/// Both date bounds are inclusive. They are written as en-US short-date text, month first.
 		/// </summary>
 		public int DeleteQuote(Inst inst , DateTime startDate, DateTime endDate)
 		{
-			string commandText = "delete from "+valueTable.name+" where "+((string)valueTable.codeField)+"=@code and "+((string)valueTable.dateField)+">='"+startDate.ToShortDateString()+"' and "+((string)valueTable.dateField)+"<='"+endDate.ToShortDateString()+"'";
+			string commandText = "delete from "+valueTable.name+" where "+((string)valueTable.codeField)+"=@code and "+((string)valueTable.dateField)+">='"+startDate.ToString("d",ci)+"' and "+((string)valueTable.dateField)+"<='"+endDate.ToString("d",ci)+"'";
 
 			cmdData.CommandText = commandText;
 			cmdData.Parameters.Clear();
@@ -205,7 +204,7 @@ namespace ValnoRel.RightPairs
 		/// </summary>
 		public int AddQuote(Inst inst, DateTime date, double value)
 		{
-			string commandText = "insert into "+valueData.valueTable.name+" ("+((string)valueData.valueTable.codeField)+","+((string)valueTable.dateField)+","+((string)valueTable.valueField)+")  values (@code,'"+date.ToShortDateString()+"',@value)";
+			string commandText = "insert into "+valueData.valueTable.name+" ("+((string)valueData.valueTable.codeField)+","+((string)valueTable.dateField)+","+((string)valueTable.valueField)+")  values (@code,'"+date.ToString("d",ci)+"',@value)";
 			cmdData.CommandText = commandText;
 			cmdData.Parameters.Clear();
 			cmdData.Parameters.AddWithValue("@code",inst.Code ?? "");
@@ -418,7 +417,7 @@ namespace ValnoRel.RightPairs
 			PairMeasurementCollection pmc = new PairMeasurementCollection();
 
 			string sql = "select resultvalue from  result where resultpairid="+pair.Id;
-			sql+=" and resultdate = '"+date.ToShortDateString()+"' and resultdays ="+noOfData;
+			sql+=" and resultdate = '"+date.ToString("d",ci)+"' and resultdays ="+noOfData;
 			sql+=" and resultmeasureid="+measureid+" and resultvaluetypeid="+valuetypeid;
 			
 			rpInsts.CommandText = sql;
@@ -453,7 +452,7 @@ namespace ValnoRel.RightPairs
 				sql+=" (inst1 like @filter or inst2 like @filter) and ";
 				rpInsts.Parameters.AddWithValue("@filter",codeFilter);
 			}
-			sql+=" resultdate >= '"+minDate.ToShortDateString()+"' and resultdate <='"+maxDate.ToShortDateString()+"' ";
+			sql+=" resultdate >= '"+minDate.ToString("d",ci)+"' and resultdate <='"+maxDate.ToString("d",ci)+"' ";
 			sql+=" and resultdays >="+noOfData1+" and resultdays<="+noOfData2;
 			sql+=" and resultmeasureid="+(int)measureid+" and resultvaluetypeid="+(int)valueTypeid+ " order by resultvalue desc";
 			
@@ -510,7 +509,7 @@ namespace ValnoRel.RightPairs
 			pmm.yLable = days;
 			//prepare sql
 			string wherePart=" where resultpairid="+pair.Id;
-			wherePart+=" and resultdate >= '"+minDate.ToShortDateString()+"' and resultdate <='"+maxDate.ToShortDateString()+"' " ;
+			wherePart+=" and resultdate >= '"+minDate.ToString("d",ci)+"' and resultdate <='"+maxDate.ToString("d",ci)+"' " ;
 			wherePart+=" and resultdays >="+noOfData1+" and resultdays<="+noOfData2;
 			string sql = "select * from result "+wherePart+" order by resultdate,resultdays";
 			rpInsts.CommandText = sql;
@@ -538,7 +537,7 @@ namespace ValnoRel.RightPairs
 		/// </summary>
 		public int AddJob(Measurement measure,int valuetype, char duplicateaction, DateTime startDate, DateTime endDate, int noOfData1, int noOfData2, int increment)
 		{
-			cmdRp.CommandText = "insert into job (pairid,measureid,valuetypeid,duplicateaction,startdate,enddate,nod1,nod2,increment) select pairid,1,"+valuetype+",'"+duplicateaction+"','"+startDate.ToShortDateString()+"','"+endDate.ToShortDateString()+"',"+noOfData1+","+noOfData2+","+increment+" from pairs where isactive=1";
+			cmdRp.CommandText = "insert into job (pairid,measureid,valuetypeid,duplicateaction,startdate,enddate,nod1,nod2,increment) select pairid,1,"+valuetype+",'"+duplicateaction+"','"+startDate.ToString("d",ci)+"','"+endDate.ToString("d",ci)+"',"+noOfData1+","+noOfData2+","+increment+" from pairs where isactive=1";
 			int i = cmdRp.ExecuteNonQuery();
 			return i;
 		}
@@ -765,6 +764,11 @@ namespace ValnoRel.RightPairs
 		public void UpdateAgent()
 		{
 		    cmdRp.CommandText = "update agent set agentlastactive=getdate() where agentid="+this.Id;
+		    cmdRp.ExecuteNonQuery();
+		    // An agent marked inactive while it was silent is active again once it is heard.
+		    cmdRp.CommandText = "update agent set agentisactive=1 where agentid=@agentid";
+		    cmdRp.Parameters.Clear();
+		    cmdRp.Parameters.AddWithValue("@agentid",this.Id);
 		    cmdRp.ExecuteNonQuery();
 		    cmdRp.CommandText = "update agent set agentisactive=0 where agentlastactive<=dateadd(minute,-10,getdate())";
 		    cmdRp.ExecuteNonQuery();

@@ -30,19 +30,26 @@ namespace ValnoRel.RightPairs
         /// <summary>
         /// On finalization, releases every job this agent/task claimed but never finished so
         /// another worker can claim it; the count reported is the number of rows put back into the
-        /// queue.
+        /// queue. At shutdown the connection or the listeners may be gone already: the error is
+        /// passed over, and jobs left claimed are released once the agent falls silent.
         /// </summary>
         ~TaskWorker()
         {
             int unfinished;
 
-            // The connection may have been closed between jobs, so it is reopened before the
-            // release update.
-            if (conn.State == ConnectionState.Closed) conn.Open();
-            cmd.CommandText = "update job set agentid=null,taskid=null,calctime=null where agentid=" + agent.Id + " and taskid=" + Id + " and finishtime is null";
-            unfinished = cmd.ExecuteNonQuery();
-            TaskMessageEventArgs ea = new TaskMessageEventArgs(agent, Id, "Task " + Id + " closed. Total unfinished jobs: " + unfinished);
-            if (TaskMessage != null) TaskMessage(this, ea);
+            try
+            {
+                // The connection may have been closed between jobs, so it is reopened before the
+                // release update.
+                if (conn.State == ConnectionState.Closed) conn.Open();
+                cmd.CommandText = "update job set agentid=null,taskid=null,calctime=null where agentid=" + agent.Id + " and taskid=" + Id + " and finishtime is null";
+                unfinished = cmd.ExecuteNonQuery();
+                TaskMessageEventArgs ea = new TaskMessageEventArgs(agent, Id, "Task " + Id + " closed. Total unfinished jobs: " + unfinished);
+                if (TaskMessage != null) TaskMessage(this, ea);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         public delegate void TaskMessageEventHandler(object sender, TaskMessageEventArgs e);
@@ -144,7 +151,9 @@ namespace ValnoRel.RightPairs
         /// </summary>
         public void UpdateResult(Pair pair, CalculationResult result, DateTime sDate, int nod)
         {
-            string sd = sDate.ToShortDateString();
+            // Dates and numbers are written in en-US, whatever the current culture.
+            CultureInfo ci = new CultureInfo("en-us");
+            string sd = sDate.ToString("d", ci);
 
             if (conn.State == ConnectionState.Closed) conn.Open();
             foreach (Measurement m in result.Keys)
@@ -155,7 +164,7 @@ namespace ValnoRel.RightPairs
                     " and resultmeasureid=" + (int)m + " and resultvaluetypeid=" + (int)result.valueType + " and resultdays=" + nod;
                 cmd.ExecuteNonQuery();
                 cmd.CommandText = "insert into result (resultdate,resultpairid,resultmeasureid,resultvaluetypeid,resultdays,resultvalue,resultdatapoints) values ('" + 
-                    sd + "'," + pair.Id + "," + (int)m + "," + (int)result.valueType + "," + nod + "," + result[m] + "," + result.DataPoints + ")";
+                    sd + "'," + pair.Id + "," + (int)m + "," + (int)result.valueType + "," + nod + "," + result[m].ToString(ci) + "," + result.DataPoints + ")";
                 cmd.ExecuteNonQuery();
             }
 

@@ -64,13 +64,12 @@ namespace ValnoRel.RightPairs.Config
               string valueValue
               )
         {
-            // Arguments are concatenated into the markup unescaped, so a value holding a quote,
-            // '<' or '&' changes or breaks the document and LoadXml throws.
+            // Text arguments are escaped, so a value holding a quote, '<' or '&' is kept as given.
             string xml = "<?xml version=\"1.0\" encoding=\"utf-8\" ?>";
             // Every element built by the ToXml methods reuses this root namespace URI, so a saved
             // document keeps the same namespace as one loaded from here.
             xml += "<RightPairs xmlns=\"http://config.example/schema-1-0\">";
-            xml += "<RPDB connectionString=\"" + RPDBConnString + "\"/>";
+            xml += "<RPDB connectionString=\"" + HttpUtility.HtmlEncode(RPDBConnString) + "\"/>";
             xml += "<Preference>";
             // Enum values are written by name through ToString, which is the form Enum.Parse in
             // RPPreference.ParseXml reads back.
@@ -81,16 +80,16 @@ namespace ValnoRel.RightPairs.Config
             xml += "<maxNoOfData>" + maxNoOfData + "</maxNoOfData>";
             xml += "</Preference>";
             xml += "<Databases>";
-            xml += "<valueData name=\"" + valueDataName + "\" connectionString=\"" + valueDataConnString + "\">";
-            xml += "<instTable name=\"" + instTable + "\">";
-            xml += "<codeField name=\"" + instCode + "\"/>";
-            xml += "<nameField name=\"" + instName + "\"/>";
-            xml += "<where condition=\"" + instWhere + "\"/>";
+            xml += "<valueData name=\"" + HttpUtility.HtmlEncode(valueDataName) + "\" connectionString=\"" + HttpUtility.HtmlEncode(valueDataConnString) + "\">";
+            xml += "<instTable name=\"" + HttpUtility.HtmlEncode(instTable) + "\">";
+            xml += "<codeField name=\"" + HttpUtility.HtmlEncode(instCode) + "\"/>";
+            xml += "<nameField name=\"" + HttpUtility.HtmlEncode(instName) + "\"/>";
+            xml += "<where condition=\"" + HttpUtility.HtmlEncode(instWhere) + "\"/>";
             xml += "</instTable>";
-            xml += "<valueTable name=\"" + valueTable + "\">";
-            xml += "<codeField name=\"" + valueCode + "\"/>";
-            xml += "<dateField name=\"" + valueDate + "\"/>";
-            xml += "<valueField name=\"" + valueValue + "\"/>";
+            xml += "<valueTable name=\"" + HttpUtility.HtmlEncode(valueTable) + "\">";
+            xml += "<codeField name=\"" + HttpUtility.HtmlEncode(valueCode) + "\"/>";
+            xml += "<dateField name=\"" + HttpUtility.HtmlEncode(valueDate) + "\"/>";
+            xml += "<valueField name=\"" + HttpUtility.HtmlEncode(valueValue) + "\"/>";
             xml += "</valueTable>";
             xml += "</valueData>";
             xml += "</Databases>";
@@ -129,10 +128,9 @@ namespace ValnoRel.RightPairs.Config
         /// <returns></returns>
         public bool ParseXml(XmlDocument xdoc)
         {
-            // Only element children are expected: a comment or text node directly under the root
-            // makes the XmlElement cast throw. Unknown element names are skipped, and a missing
-            // section leaves its field null.
-            foreach (XmlElement xe in xdoc.DocumentElement.ChildNodes)
+            // Only element children are read, so comments and text are passed over. Unknown element
+            // names are skipped, and a missing section leaves its field null.
+            foreach (XmlElement xe in xdoc.DocumentElement.SelectNodes("*"))
             {
                 switch (xe.Name)
                 {
@@ -167,12 +165,10 @@ namespace ValnoRel.RightPairs.Config
         /// <returns></returns>
         public XmlDocument ToXml(XmlDocument rootDocument)
         {
-            // No new document is made: the returned document is the argument itself, and its
-            // existing content is not replaced.
+            // No new document is made: the returned document is the argument itself, its root
+            // replaced by the rebuilt one.
             XmlDocument result = rootDocument;
 
-            // The new root element is never appended to the result, so the returned document does
-            // not carry the rebuilt elements under it.
             XmlElement rected=result.CreateElement("RightPairs", rootDocument.DocumentElement.NamespaceURI);
             rected.RemoveAll();
             // Throws NullReferenceException if the source had no RPDB, Preference or Databases
@@ -180,6 +176,7 @@ namespace ValnoRel.RightPairs.Config
             rected.AppendChild(rpdb.ToXml(result));
             rected.AppendChild(preference.ToXml(result));
             rected.AppendChild(valueDatas.ToXml(result));
+            result.ReplaceChild(rected, result.DocumentElement);
 
             return result;
         }
@@ -206,7 +203,7 @@ namespace ValnoRel.RightPairs.Config
 
         public bool ParseXml(XmlElement xe)
         {
-            foreach (XmlElement e in xe)
+            foreach (XmlElement e in xe.SelectNodes("*"))
             {
                 switch (e.Name)
                 {
@@ -272,7 +269,7 @@ namespace ValnoRel.RightPairs.Config
 
         public bool ParseXml(XmlElement xe)
         {
-            foreach (XmlElement e in xe)
+            foreach (XmlElement e in xe.SelectNodes("*"))
             {
                 switch (e.Name)
                 {
@@ -304,9 +301,7 @@ namespace ValnoRel.RightPairs.Config
         {
             XmlDocument result = rootDocument;
 
-            // The element is written lower-case as "preference", while RPConfig.ParseXml matches
-            // only "Preference", so this output is not picked up when reloaded.
-            XmlElement pref = result.CreateElement("preference", rootDocument.DocumentElement.NamespaceURI);
+            XmlElement pref = result.CreateElement("Preference", rootDocument.DocumentElement.NamespaceURI);
             XmlElement worker = result.CreateElement("workersPerProcessor", rootDocument.DocumentElement.NamespaceURI);
             XmlElement defaultValueType = result.CreateElement("defaultValueType", rootDocument.DocumentElement.NamespaceURI);
             XmlElement defaultMeasure = result.CreateElement("defaultMeasure", rootDocument.DocumentElement.NamespaceURI);
@@ -350,7 +345,7 @@ namespace ValnoRel.RightPairs.Config
             // Keeps the source tag name so ToXml writes the collection back under the same element
             // name.
             tagName = xe.Name;
-            foreach (XmlElement e in xe.ChildNodes)
+            foreach (XmlElement e in xe.SelectNodes("*"))
             {
                 if (e.Name == "valueData")
                 {
@@ -530,8 +525,8 @@ namespace ValnoRel.RightPairs.Config
             // The names and the where condition come straight from configuration and are pasted
             // into SQL text unquoted.
             result = "select " + codeField + "," + nameField + " from " + name;
-            // Throws if no "where" child was present, since where stays null.
-            if (where.condition.Length > 0)
+            // Without a "where" child, where stays null and no condition is added.
+            if (where != null && where.condition.Length > 0)
                 result += " where " + where.condition;
 
             return result;
@@ -543,7 +538,7 @@ namespace ValnoRel.RightPairs.Config
         {
             base.ParseXml(xe);
 
-            foreach (XmlElement e in xe.ChildNodes)
+            foreach (XmlElement e in xe.SelectNodes("*"))
             {
                 switch (e.Name)
                 {
@@ -566,10 +561,9 @@ namespace ValnoRel.RightPairs.Config
         public override XmlElement ToXml(XmlDocument rootDocument)
         {
             XmlElement result = rootDocument.CreateElement(tagName, rootDocument.DocumentElement.NamespaceURI);
-            // Only the fields and name are written; the where condition is left out, so a save and
-            // reload loses it and GetSelectString then fails.
             result.AppendChild(codeField.ToXml(rootDocument));
             result.AppendChild(nameField.ToXml(rootDocument));
+            if (where != null) result.AppendChild(where.ToXml(rootDocument));
             XmlAttribute xa = rootDocument.CreateAttribute("name");
             xa.Value = name;
             result.Attributes.Append(xa);

@@ -29,7 +29,7 @@ namespace ValnoRel.RightPairs.Config
             name = xe.Attributes["name"].Value;
             // Children follow the same rules as in ValueTable: elements only, unknown tags
             // skipped, the last duplicate wins, and absent tables stay null.
-            foreach (XmlElement item in xe.ChildNodes)
+            foreach (XmlElement item in xe.SelectNodes("*"))
             {
                 switch (item.Name)
                 {
@@ -55,6 +55,9 @@ namespace ValnoRel.RightPairs.Config
             xe.AppendChild(this.valueTable.ToXml(rootDocument));
             XmlAttribute xa = rootDocument.CreateAttribute("name");
             xa.Value = this.name;
+            xe.Attributes.Append(xa);
+            xa = rootDocument.CreateAttribute("connectionString");
+            xa.Value = this.connectionString;
             xe.Attributes.Append(xa);
             return xe;
         }

@@ -22,10 +22,10 @@ namespace ValnoRel.RightPairs.Config {
         public override bool ParseXml(System.Xml.XmlElement xe) {
             base.ParseXml(xe);
            
-            // Every child must be an element because foreach casts each node, so a comment or text
-            // child throws InvalidCastException. Unknown tags are ignored, a repeated tag replaces
-            // the earlier one, and a missing tag leaves its field null.
-            foreach (XmlElement item in xe.ChildNodes) {
+            // Only element children are read, so comments and text are passed over. Unknown tags
+            // are ignored, a repeated tag replaces the earlier one, and a missing tag leaves its
+            // field null.
+            foreach (XmlElement item in xe.SelectNodes("*")) {
                 
                 switch (item.Name) {
                     case "codeField":
