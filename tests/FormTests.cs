@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -13,6 +14,7 @@ namespace ValnoRel.RightPairs.Tests
     /// <summary>
     /// The screens driven through their own controls under Xvfb, on a main window of their own.
     /// </summary>
+    [Collection("Yahoo stand-in")]
     public class FormTests
     {
         static FrmMain Main(string name)
@@ -57,6 +59,23 @@ namespace ValnoRel.RightPairs.Tests
             return shown;
         }
 
+        /// <summary>
+        /// Clicks the buttons once the status first shows the text, as a user's clicks are taken
+        /// while the status is shown.
+        /// </summary>
+        static void ClickWhenStatus(Form form, string text, params Button[] buttons)
+        {
+            ToolStripItem label = Find<StatusStrip>(form, "statusStrip1").Items["status"];
+            EventHandler click = null;
+            click = (s, e) =>
+            {
+                if (!label.Text.Contains(text)) return;
+                label.TextChanged -= click;
+                foreach (Button button in buttons) button.PerformClick();
+            };
+            label.TextChanged += click;
+        }
+
         static void WaitFor(Func<bool> done)
         {
             DateTime end = DateTime.Now.AddSeconds(60);
@@ -88,6 +107,10 @@ namespace ValnoRel.RightPairs.Tests
             add.PerformClick();
             Assert.Equal(new[] { "AAA", "AAB" }, list.Rows.Cast<DataRow>().Select(r => (string)r["instcode"]).OrderBy(c => c));
             Assert.Equal("", text.Text);
+            text.Text = "(";
+            add.PerformClick();
+            Assert.StartsWith("Add inst error: ", Status(form));
+            Assert.Equal(2, list.Rows.Count);
 
             text.Text = "BBB";
             Assert.Equal(1, Click(Find<Button>(form, "btnOneAndAll"), DialogResult.Yes));
@@ -135,13 +158,55 @@ namespace ValnoRel.RightPairs.Tests
             Button now = Find<Button>(form, "btnAutoUpdateNow");
             now.PerformClick();
             Assert.Equal("&Stop", now.Text);
-            WaitFor(() => Status(form) == "GetQuote completed.");
+            WaitFor(() => Status(form) == "GetQuote completed." && now.Text == "&Auto Update Now");
             DateTime start = DateTime.Today.AddDays(-agent.config.preference.noOfData * 1.5);
             Assert.Equal(yahoo.GetHistoricalData(new Ticker("AAPL", ""), start, DateTime.Today).Values.Select(q => q.AdjClose), agent.GetDataSeries("AAPL").Values);
             Assert.Equal(yahoo.GetHistoricalData(new Ticker("MSFT", ""), start, DateTime.Today).Values.Select(q => q.AdjClose), agent.GetDataSeries("MSFT").Values);
             Assert.Equal(yahoo.GetHistoricalData(new Ticker("SPY", ""), last.AddDays(-7), DateTime.Today).Values.Select(q => q.AdjClose), agent.GetDataSeries("SPY").Values);
+            main.Dispose();
+        }
+
+        [Fact]
+        public void AutoUpdateStopsWhenStoppedStartsAgainAndReportsADownloadError()
+        {
+            FrmMain main = Main("autostop");
+            RPAgent agent = main.agent;
+            foreach (string code in new[] { "AAPL", "MSFT", "SPY" }) agent.AddInst(code, code);
+            agent.RefreshInsts();
+            FrmYahooQuote form = new FrmYahooQuote(main);
+            form.Show();
+            Button now = Find<Button>(form, "btnAutoUpdateNow");
+            Button update = Find<Button>(form, "btnUpdate");
+            Find<TextBox>(form, "txtTicker").Text = "MSFT";
+
+            // Stop clicked while the ticker list is prepared: nothing is fetched but the manual update after it.
+            ClickWhenStatus(form, "Preparing ticker list...", now);
             now.PerformClick();
             Assert.Equal("&Auto Update Now", now.Text);
+            update.PerformClick();
+            WaitFor(() => Status(form) == "GetQuote completed.");
+            Assert.Empty(agent.GetDataSeries("AAPL"));
+
+            // Stop and start clicked while AAPL downloads, before that run has ended: the update
+            // still reaches SPY.
+            ClickWhenStatus(form, "Getting AAPL", now, now);
+            now.PerformClick();
+            WaitFor(() => Status(form) == "GetQuote completed." && now.Text == "&Auto Update Now");
+            DateTime start = DateTime.Today.AddDays(-agent.config.preference.noOfData * 1.5);
+            Assert.Equal(new YahooQuote().GetHistoricalData(new Ticker("SPY", ""), start, DateTime.Today).Values.Select(q => q.AdjClose), agent.GetDataSeries("SPY").Values);
+
+            // Yahoo out of reach: the error is shown.
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
+            try
+            {
+                update.PerformClick();
+                WaitFor(() => Status(form).StartsWith("GetQuote error: "));
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
             main.Dispose();
         }
 

@@ -56,13 +56,21 @@ namespace ValnoRel.RightPairs
 
             RegexOptions options = RegexOptions.None;
             options = RegexOptions.IgnoreCase;
-            Regex r = new Regex(txtInst.Text, options);
+            Regex r;
+            try
+            {
+                r = new Regex(txtInst.Text, options);
+            }
+            catch (ArgumentException ex)
+            {
+                status.Text = "Add inst error: " + ex.Message;
+                return;
+            }
 
             foreach (Inst inst in agent.Insts.Values)
             {
                 // The pattern is matched anywhere in the code, not anchored, so "AB" also adds
-                // every code containing AB; an invalid pattern throws from the Regex constructor
-                // above.
+                // every code containing AB; an invalid pattern is reported above and adds nothing.
                 if (r.IsMatch(inst.Code))
                 {
                     dgInst.Sort(dgInst.Columns[0], System.ComponentModel.ListSortDirection.Ascending);
@@ -158,20 +166,21 @@ namespace ValnoRel.RightPairs
                     Inst inst2 = agent.GetInst((string)dgInst.Rows[i].Cells[0].Value);
                     if (inst2 == null)
                     {
-                        MessageBox.Show("No inst " + txtInst.Text + " found.");
+                        MessageBox.Show("No inst " + dgInst.Rows[i].Cells[0].Value + " found.");
                     }
                     else
                     {
                         try
                         {
-                            // Any exception from AddPair is counted as a duplicate, so other
-                            // failures are counted the same way.
+                            // AddPair reactivates a pair that exists; any exception is counted with
+                            // the duplicates and its message shown.
                             agent.AddPair(inst1, inst2, "");
                             createdCount++;
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
                             dupCount++;
+                            parent.DispMessage("AddPair error: " + ex.Message);
                         }
                     }
                     // Progress is shown as created out of the planned total, e.g. "3/5 created. 1

@@ -314,6 +314,7 @@ namespace ValnoRel.RightPairs
         private BackgroundWorker worker = new BackgroundWorker();
 
         private bool isAutoUpdating = false;
+        private bool isCancelled = false;
 
         public FrmYahooQuote(FrmMain parentForm)
         {
@@ -325,6 +326,7 @@ namespace ValnoRel.RightPairs
             yahoo.GotQuote += new QuoteSourceBase.GotQuoteEventHandler(yahoo_GotQuote);
 
             worker.DoWork += new DoWorkEventHandler(worker_DoWork);
+            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(worker_RunWorkerCompleted);
             worker.WorkerSupportsCancellation = true;
 
             components = new Container();
@@ -460,7 +462,7 @@ namespace ValnoRel.RightPairs
             Ticker ticker = new Ticker(inst.Code, inst.Name);
             GetHDataArgs data = new GetHDataArgs(ticker, dtpStart.Value, 
                 dtpEnd.Value);
-            workList.Add(data);
+            lock (workList) workList.Add(data);
             // A ticker added while a job runs is queued behind the current work.
             if (!worker.IsBusy) worker.RunWorkerAsync();
         }
@@ -471,7 +473,13 @@ namespace ValnoRel.RightPairs
             // "remains" count shown during a download still includes the ticker being fetched.
             while((workList.Count > 0) & !worker.CancellationPending)
             {
-                GetHDataArgs data = workList[0];
+                GetHDataArgs data;
+                // The list is shared with the UI thread, which adds to it and clears it.
+                lock (workList)
+                {
+                    if (workList.Count == 0) break;
+                    data = workList[0];
+                }
                 currentTicker = "Getting " + data.ticker.Code + " " +
                     data.ticker.Name;
                 // Stored quotes in the range are deleted before fetching. Quotes that come back
@@ -481,19 +489,40 @@ namespace ValnoRel.RightPairs
                     data.end);
                 yahoo.GetHistoricalData(data.ticker, data.start, 
                     data.end);
-                workList.Remove(data);
+                lock (workList) workList.Remove(data);
                 DispGotQuote();
             }
             if (worker.CancellationPending)
             {
                 DispMessage("Job cancelled.");
-                // After a cancel, the remaining tickers are dropped, so the next run starts from
-                // an empty list.
-                workList.Clear();
+                e.Cancel = true;
             }
             else
             {
                 DispMessage("GetQuote completed.");
+            }
+        }
+
+        /// <summary>
+        /// Tickers queued while a cancelled run was ending get a run of their own. Otherwise a run
+        /// that ends by itself or with an error ends the auto update; an error is shown and the
+        /// remaining tickers are dropped.
+        /// </summary>
+        private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                lock (workList) workList.Clear();
+                DispMessage("GetQuote error: " + e.Error.Message);
+            }
+            if (workList.Count > 0)
+            {
+                worker.RunWorkerAsync();
+            }
+            else if (!e.Cancelled)
+            {
+                btnAutoUpdateNow.Text = "&Auto Update Now";
+                isAutoUpdating = false;
             }
         }
 
@@ -518,14 +547,19 @@ namespace ValnoRel.RightPairs
             {
                 worker.CancelAsync();
             }
+            // After a cancel, the remaining tickers are dropped, so the next run starts from an
+            // empty list; a list still being prepared stops there.
+            lock (workList) workList.Clear();
+            isCancelled = true;
             btnAutoUpdateNow.Text = "&Auto Update Now";
             isAutoUpdating = false;
         }
 
         public void AutoUpdate()
         {
+            isCancelled = false;
             // Any pending manual requests are discarded and replaced by the rebuilt list.
-            workList.Clear();
+            lock (workList) workList.Clear();
             // get last values from database
             DispMessage("Getting last values from database...");
             InstDateValueCollection data = parent.agent.GetLastDateValues();
@@ -546,6 +580,8 @@ namespace ValnoRel.RightPairs
             foreach (InstDateValue item in data.Values)
             {
                 Application.DoEvents();
+                // A Stop clicked while the list is prepared ends the preparation.
+                if (isCancelled) break;
                 Ticker ticker = new Ticker(item.inst.Code, item.inst.Name);
                 // A last date equal to 1900-01-01 marks a ticker with no stored quotes, so it gets
                 // the full default window.
@@ -602,12 +638,13 @@ namespace ValnoRel.RightPairs
                 {
                     GetHDataArgs awork = new GetHDataArgs(
                         ticker, td, maxDate);
-                    workList.Add(awork);
+                    lock (workList) workList.Add(awork);
                 }
             }
 
-            // When the worker is already running, its loop picks up the new items on its own.
-            if (!worker.IsBusy)worker.RunWorkerAsync();
+            // When the worker is already running, its loop picks up the new items on its own, or
+            // they start a new run once it has ended.
+            if (!isCancelled && !worker.IsBusy)worker.RunWorkerAsync();
         }
 
         private void btnClose_Click(object sender, EventArgs e)
