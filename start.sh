@@ -4,12 +4,12 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export LANG=en_US.UTF-8 MONO_IOMAP=all
-project=$(realpath "${1:-003_ValnoRelRightPairs/db/example.xml}")
-dotnet build 002_ValnoRelRightPairs/RightPairs.csproj -nologo -v q
-python3 stubs/sqlserver.py 11433 data 003_ValnoRelRightPairs/db/schema.sql &
+project=$(realpath "${1:-ValnoRel.RightPairs/db/example.xml}")
+dotnet build RightPairs/RightPairs.csproj -nologo -v q
+python3 stubs/sqlserver.py 11433 data ValnoRel.RightPairs/db/schema.sql &
 sql=$!
 python3 stubs/yahoo.py 18080 &
 yahoo=$!
 trap 'kill $sql $yahoo' EXIT
 sleep 1
-http_proxy=http://127.0.0.1:18080 mono 002_ValnoRelRightPairs/bin/Debug/RightPairs.exe "$project"
+http_proxy=http://127.0.0.1:18080 mono RightPairs/bin/Debug/RightPairs.exe "$project"

@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 export LANG=en_US.UTF-8 MONO_IOMAP=all
 dotnet build tests/RightPairs.Tests.csproj -nologo -v q
 data=$(mktemp -d)
-python3 stubs/sqlserver.py 21433 "$data" 003_ValnoRelRightPairs/db/schema.sql > "$data/sql.log" 2>&1 &
+python3 stubs/sqlserver.py 21433 "$data" ValnoRel.RightPairs/db/schema.sql > "$data/sql.log" 2>&1 &
 sql=$!
 python3 stubs/yahoo.py 28080 > "$data/yahoo.log" 2>&1 &
 yahoo=$!
