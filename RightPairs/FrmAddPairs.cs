@@ -45,7 +45,7 @@ namespace ValnoRel.RightPairs
             agent = parent.agent;
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void btnAdd_Click(object sender, EventArgs e)
         {
             AddInst();
         }
@@ -322,7 +322,7 @@ namespace ValnoRel.RightPairs
             this.btnAdd.TabIndex = 10;
             this.btnAdd.Text = "&Add to Below";
             this.btnAdd.UseVisualStyleBackColor = true;
-            this.btnAdd.Click += new System.EventHandler(this.button2_Click);
+            this.btnAdd.Click += new System.EventHandler(this.btnAdd_Click);
             // 
             // dgInst
             // 

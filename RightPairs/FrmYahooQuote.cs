@@ -599,11 +599,11 @@ namespace ValnoRel.RightPairs
                         // Fetch just the last stored date and compare its adjusted close with the
                         // stored value. A changed adjusted close means past prices were
                         // re-adjusted, so the stored history no longer matches.
-                        HistoricalData qq = yahoo.GetHistoricalData(
+                        HistoricalData quotes = yahoo.GetHistoricalData(
                             ticker, item.date, item.date);
-                        if (qq.ContainsKey(item.date))
+                        if (quotes.ContainsKey(item.date))
                         {
-                            HistoricalQuote quote = qq[item.date];
+                            HistoricalQuote quote = quotes[item.date];
                             // compare
                             if (quote.AdjClose == item.value)
                             {

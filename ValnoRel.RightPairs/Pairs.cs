@@ -117,12 +117,12 @@ namespace ValnoRel.RightPairs
             {
                 double a, b;
 
-                CalculationResult correr = Calculation.Correlation(valuePairs, valueType, startDate, NoOfData, out a, out b);
-                if (correr.ContainsKey(Measurement.Covariance)) ret.Add(Measurement.Covariance, correr[Measurement.Covariance]);
-                if (correr.ContainsKey(Measurement.Correlation)) ret.Add(Measurement.Correlation, correr[Measurement.Correlation]);  
-                ret.DataPoints = correr.DataPoints;
-                ret.valueType = correr.valueType;
-                ret.isDataLengthError = correr.isDataLengthError;
+                CalculationResult correlation = Calculation.Correlation(valuePairs, valueType, startDate, NoOfData, out a, out b);
+                if (correlation.ContainsKey(Measurement.Covariance)) ret.Add(Measurement.Covariance, correlation[Measurement.Covariance]);
+                if (correlation.ContainsKey(Measurement.Correlation)) ret.Add(Measurement.Correlation, correlation[Measurement.Correlation]);  
+                ret.DataPoints = correlation.DataPoints;
+                ret.valueType = correlation.valueType;
+                ret.isDataLengthError = correlation.isDataLengthError;
             }
 
             return ret;

@@ -32,7 +32,7 @@ namespace ValnoRel.RightPairs
     {
         public double[,] value;
         public object[] xLabel;
-        public object[] yLable;
+        public object[] yLabel;
         public double minValue;
         public double maxValue;
 
@@ -43,7 +43,7 @@ namespace ValnoRel.RightPairs
         {
             value = new double[x, y];
             xLabel = new object[x];
-            yLable = new object[y];
+            yLabel = new object[y];
         }
 
         public void SetValue(int x, int y, double v)

@@ -375,14 +375,14 @@ namespace ValnoRel.RightPairs
 			m_pairs.Clear();
 			string sql = "select * from pairs";
 			SqlConnection rpCon = GetRpConn();
-			SqlCommand rpInsts = new SqlCommand();
-			rpInsts.Connection = rpCon;
-			rpInsts.CommandText = sql;
+			SqlCommand rpCmd = new SqlCommand();
+			rpCmd.Connection = rpCon;
+			rpCmd.CommandText = sql;
 			AgentMessageEventArgs me = new AgentMessageEventArgs(this,"Reading pairs...");
 			if(AgentMessageEvent!=null)
 				AgentMessageEvent(this,me);
 
-			SqlDataReader ddr = rpInsts.ExecuteReader();
+			SqlDataReader ddr = rpCmd.ExecuteReader();
 			while(ddr.Read())
 			{
 				Pair pair = new Pair(this,(int)ddr["pairid"],(string)ddr["inst1"],(string)ddr["inst2"],(bool)ddr["isactive"],(DateTime)ddr["lastcalc"]);
@@ -392,7 +392,7 @@ namespace ValnoRel.RightPairs
 			
 			rpCon.Close();
 			rpCon.Dispose();
-			rpInsts.Dispose();
+			rpCmd.Dispose();
 			
 		}
 
@@ -412,17 +412,17 @@ namespace ValnoRel.RightPairs
 		public PairMeasurementCollection GetResult(Pair pair, DateTime date, int noOfData, int measureid, int valuetypeid)
 		{
 			SqlConnection rpCon = GetRpConn();
-			SqlCommand rpInsts = new SqlCommand();
-			rpInsts.Connection = rpCon;
+			SqlCommand rpCmd = new SqlCommand();
+			rpCmd.Connection = rpCon;
 			PairMeasurementCollection pmc = new PairMeasurementCollection();
 
 			string sql = "select resultvalue from  result where resultpairid="+pair.Id;
 			sql+=" and resultdate = '"+date.ToString("d",ci)+"' and resultdays ="+noOfData;
 			sql+=" and resultmeasureid="+measureid+" and resultvaluetypeid="+valuetypeid;
 			
-			rpInsts.CommandText = sql;
+			rpCmd.CommandText = sql;
 
-			SqlDataReader ddr = rpInsts.ExecuteReader();
+			SqlDataReader ddr = rpCmd.ExecuteReader();
 			
 			while(ddr.Read())
 			{
@@ -431,7 +431,7 @@ namespace ValnoRel.RightPairs
 			}
 			rpCon.Close();
 			rpCon.Dispose();
-			rpInsts.Dispose();
+			rpCmd.Dispose();
 			return pmc;
 		}
 
@@ -442,23 +442,23 @@ namespace ValnoRel.RightPairs
 		public PairMeasurementCollection GetResult(string codeFilter,DateTime minDate, DateTime maxDate, int noOfData1, int noOfData2, int maxRecords ,Measurement measureid, ValueType valueTypeid)
 		{
 			SqlConnection rpCon = GetRpConn();
-			SqlCommand rpInsts = new SqlCommand();
-			rpInsts.Connection = rpCon;
+			SqlCommand rpCmd = new SqlCommand();
+			rpCmd.Connection = rpCon;
 			PairMeasurementCollection pmc = new PairMeasurementCollection();
 
 			string sql = "select top "+maxRecords+" inst1, inst2, resultdate, resultdays, resultvalue from  result,pairs where resultpairid=pairid and";
 			if(codeFilter.Length>0)
 			{
 				sql+=" (inst1 like @filter or inst2 like @filter) and ";
-				rpInsts.Parameters.AddWithValue("@filter",codeFilter);
+				rpCmd.Parameters.AddWithValue("@filter",codeFilter);
 			}
 			sql+=" resultdate >= '"+minDate.ToString("d",ci)+"' and resultdate <='"+maxDate.ToString("d",ci)+"' ";
 			sql+=" and resultdays >="+noOfData1+" and resultdays<="+noOfData2;
 			sql+=" and resultmeasureid="+(int)measureid+" and resultvaluetypeid="+(int)valueTypeid+ " order by resultvalue desc";
 			
-			rpInsts.CommandText = sql;
+			rpCmd.CommandText = sql;
 
-			SqlDataReader ddr = rpInsts.ExecuteReader();
+			SqlDataReader ddr = rpCmd.ExecuteReader();
 			
 			while(ddr.Read())
 			{
@@ -470,7 +470,7 @@ namespace ValnoRel.RightPairs
 			}
 			rpCon.Close();
 			rpCon.Dispose();
-			rpInsts.Dispose();
+			rpCmd.Dispose();
 			return pmc;
 		}
 
@@ -482,8 +482,8 @@ namespace ValnoRel.RightPairs
 		public PairMeasurementMatrix GetResultMatrix(Pair pair, DateTime minDate, DateTime maxDate, int noOfData1, int noOfData2)
 		{
 			SqlConnection rpCon = GetRpConn();
-			SqlCommand rpInsts = new SqlCommand();
-			rpInsts.Connection = rpCon;
+			SqlCommand rpCmd = new SqlCommand();
+			rpCmd.Connection = rpCon;
 			TimeSpan ts = maxDate - minDate;
 			int maxX = ts.Days+1;
 			int maxY = noOfData2-noOfData1+1;
@@ -506,15 +506,15 @@ namespace ValnoRel.RightPairs
 				days[i] = day;
 				dayIndexes.Add(day,i);
 			}
-			pmm.yLable = days;
+			pmm.yLabel = days;
 			//prepare sql
 			string wherePart=" where resultpairid="+pair.Id;
 			wherePart+=" and resultdate >= '"+minDate.ToString("d",ci)+"' and resultdate <='"+maxDate.ToString("d",ci)+"' " ;
 			wherePart+=" and resultdays >="+noOfData1+" and resultdays<="+noOfData2;
 			string sql = "select * from result "+wherePart+" order by resultdate,resultdays";
-			rpInsts.CommandText = sql;
+			rpCmd.CommandText = sql;
 
-			SqlDataReader ddr = rpInsts.ExecuteReader();
+			SqlDataReader ddr = rpCmd.ExecuteReader();
 			
 			while(ddr.Read())
 			{
@@ -526,7 +526,7 @@ namespace ValnoRel.RightPairs
 			}
 			rpCon.Close();
 			rpCon.Dispose();
-			rpInsts.Dispose();
+			rpCmd.Dispose();
 			return pmm;
 		}
 
@@ -706,18 +706,18 @@ namespace ValnoRel.RightPairs
 				cmdData.Parameters.Clear();
 				cmdData.Parameters.Add(paramCode);
 				SqlDataAdapter sda = new SqlDataAdapter(cmdData);
-				DataSet dt = new DataSet();
-				sda.Fill(dt);
-				if(dt.Tables.Count>0)
+				DataSet dataSet = new DataSet();
+				sda.Fill(dataSet);
+				if(dataSet.Tables.Count>0)
 				{
-					if(dt.Tables[0].Columns.Count==2)
+					if(dataSet.Tables[0].Columns.Count==2)
 					{
-						foreach(DataRow dr in dt.Tables[0].Rows)
+						foreach(DataRow dr in dataSet.Tables[0].Rows)
 						{
 							DateTime d = (DateTime)dr[0];
-							double dlb = (double)dr[1];
+							double value = (double)dr[1];
 							if(!ds.ContainsKey(d))
-								ds.Add(d,dlb);
+								ds.Add(d,value);
 						}
 					}
 				}

@@ -169,14 +169,14 @@ namespace ValnoRel.RightPairs.Config
             // replaced by the rebuilt one.
             XmlDocument result = rootDocument;
 
-            XmlElement rected=result.CreateElement("RightPairs", rootDocument.DocumentElement.NamespaceURI);
-            rected.RemoveAll();
+            XmlElement root=result.CreateElement("RightPairs", rootDocument.DocumentElement.NamespaceURI);
+            root.RemoveAll();
             // Throws NullReferenceException if the source had no RPDB, Preference or Databases
             // section, because the matching field was never set.
-            rected.AppendChild(rpdb.ToXml(result));
-            rected.AppendChild(preference.ToXml(result));
-            rected.AppendChild(valueDatas.ToXml(result));
-            result.ReplaceChild(rected, result.DocumentElement);
+            root.AppendChild(rpdb.ToXml(result));
+            root.AppendChild(preference.ToXml(result));
+            root.AppendChild(valueDatas.ToXml(result));
+            result.ReplaceChild(root, result.DocumentElement);
 
             return result;
         }
