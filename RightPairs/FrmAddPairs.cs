@@ -54,8 +54,7 @@ namespace ValnoRel.RightPairs
         {
             InstList insts = agent.Insts;
 
-            RegexOptions options = RegexOptions.None;
-            options = RegexOptions.IgnoreCase;
+            RegexOptions options = RegexOptions.IgnoreCase;
             Regex r;
             try
             {
@@ -67,7 +66,7 @@ namespace ValnoRel.RightPairs
                 return;
             }
 
-            foreach (Inst inst in agent.Insts.Values)
+            foreach (Inst inst in insts.Values)
             {
                 // The pattern is matched anywhere in the code, not anchored, so "AB" also adds
                 // every code containing AB; an invalid pattern is reported above and adds nothing.

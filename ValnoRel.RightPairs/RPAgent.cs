@@ -109,15 +109,14 @@ namespace ValnoRel.RightPairs
 		/// </summary>
 		public int AddInst(string code,string name)
 		{
-			string s = "insert into "+valueData.instTable.name+" ("+((string)valueData.instTable.codeField)+","+((string)valueData.instTable.nameField)+") values (@code,@name)";
+			string s = "insert into "+valueData.instTable.name+" ("+valueData.instTable.codeField+","+valueData.instTable.nameField+") values (@code,@name)";
 			cmdData.CommandText = s;
 			cmdData.Parameters.Clear();
 			cmdData.Parameters.AddWithValue("@code",code ?? "");
 			cmdData.Parameters.AddWithValue("@name",name ?? "");
 			try
 			{
-				int i =cmdData.ExecuteNonQuery();
-				return i;
+				return cmdData.ExecuteNonQuery();
 			}
 			catch(Exception)
 			{
@@ -142,15 +141,14 @@ namespace ValnoRel.RightPairs
 		/// </summary>
 		public int DeleteQuote(Inst inst)
 		{
-			string commandText = "delete from "+valueTable.name+" where "+((string)valueTable.codeField)+"=@code";
+			string commandText = "delete from "+valueTable.name+" where "+valueTable.codeField+"=@code";
 
 			cmdData.CommandText = commandText;
 			cmdData.Parameters.Clear();
 			cmdData.Parameters.AddWithValue("@code",inst.Code ?? "");
 			try
 			{
-				int i = cmdData.ExecuteNonQuery();
-				return i;
+				return cmdData.ExecuteNonQuery();
 			}
 			catch(Exception innerE)
 			{
@@ -173,15 +171,14 @@ namespace ValnoRel.RightPairs
 		/// </summary>
 		public int DeleteQuote(Inst inst , DateTime startDate, DateTime endDate)
 		{
-			string commandText = "delete from "+valueTable.name+" where "+((string)valueTable.codeField)+"=@code and "+((string)valueTable.dateField)+">='"+startDate.ToString("d",ci)+"' and "+((string)valueTable.dateField)+"<='"+endDate.ToString("d",ci)+"'";
+			string commandText = "delete from "+valueTable.name+" where "+valueTable.codeField+"=@code and "+valueTable.dateField+">='"+startDate.ToString("d",ci)+"' and "+valueTable.dateField+"<='"+endDate.ToString("d",ci)+"'";
 
 			cmdData.CommandText = commandText;
 			cmdData.Parameters.Clear();
 			cmdData.Parameters.AddWithValue("@code",inst.Code ?? "");
 			try
 			{
-				int i = cmdData.ExecuteNonQuery();
-				return i;
+				return cmdData.ExecuteNonQuery();
 			}
 			catch(Exception innerE)
 			{
@@ -204,15 +201,14 @@ namespace ValnoRel.RightPairs
 		/// </summary>
 		public int AddQuote(Inst inst, DateTime date, double value)
 		{
-			string commandText = "insert into "+valueData.valueTable.name+" ("+((string)valueData.valueTable.codeField)+","+((string)valueTable.dateField)+","+((string)valueTable.valueField)+")  values (@code,'"+date.ToString("d",ci)+"',@value)";
+			string commandText = "insert into "+valueData.valueTable.name+" ("+valueData.valueTable.codeField+","+valueTable.dateField+","+valueTable.valueField+")  values (@code,'"+date.ToString("d",ci)+"',@value)";
 			cmdData.CommandText = commandText;
 			cmdData.Parameters.Clear();
 			cmdData.Parameters.AddWithValue("@code",inst.Code ?? "");
 			cmdData.Parameters.AddWithValue("@value",value);
 			try
 			{
-				int i =cmdData.ExecuteNonQuery();
-				return i;
+				return cmdData.ExecuteNonQuery();
 			}
 			catch(Exception innerE)
 			{
@@ -346,15 +342,13 @@ namespace ValnoRel.RightPairs
 			SqlConnection instCon = GetDataConn();
 			SqlCommand scInst = new SqlCommand();
 			scInst.Connection = instCon;
-			string csInst = instTable.GetSelectString();
-			scInst.CommandText = csInst;
+			scInst.CommandText = instTable.GetSelectString();
 			AgentMessageEventArgs me = new AgentMessageEventArgs(this,"Getting Inst List...");
 			if(AgentMessageEvent!=null)
 				AgentMessageEvent(this,me);
 			SqlDataReader sdr = scInst.ExecuteReader();
 			while(sdr.Read())
 			{
-				string code = (string)sdr[instTable.codeField.name];
 				Inst inst = new Inst(this,(string)sdr[instTable.codeField.name],(string)sdr[instTable.nameField.name]);
 				m_Insts.Add((string)sdr[instTable.codeField.name],inst);
 			}
@@ -538,8 +532,7 @@ namespace ValnoRel.RightPairs
 		public int AddJob(Measurement measure,int valuetype, char duplicateaction, DateTime startDate, DateTime endDate, int noOfData1, int noOfData2, int increment)
 		{
 			cmdRp.CommandText = "insert into job (pairid,measureid,valuetypeid,duplicateaction,startdate,enddate,nod1,nod2,increment) select pairid,1,"+valuetype+",'"+duplicateaction+"','"+startDate.ToString("d",ci)+"','"+endDate.ToString("d",ci)+"',"+noOfData1+","+noOfData2+","+increment+" from pairs where isactive=1";
-			int i = cmdRp.ExecuteNonQuery();
-			return i;
+			return cmdRp.ExecuteNonQuery();
 		}
 
 		/// <summary>
@@ -575,8 +568,7 @@ namespace ValnoRel.RightPairs
 			{
 				throw new DataException("Pair "+s1+"/"+s2+" in pairs");
 			}
-			Pair pair = GetPair((int)o);
-			return pair;
+			return GetPair((int)o);
 		}
 		public Pair GetPair(int pairid)
 		{
@@ -653,10 +645,10 @@ namespace ValnoRel.RightPairs
 			SqlCommand cmd = new SqlCommand();
 			InstDateValueCollection idvc = new InstDateValueCollection();
 
-			string sql = "select "+((string)valueData.instTable.codeField)+" code,"+((string)valueTable.dateField)+" date,"+((string)valueTable.valueField)+" value";
-			sql+=" from "+valueData.instTable.name+" left outer join "+valueTable.name+" d1 on "+valueData.instTable.name+"."+((string)valueData.instTable.codeField)+" = d1."+((string)valueTable.codeField);
-			sql+=" where (d1."+((string)valueTable.dateField)+" is null or d1."+((string)valueTable.dateField)+" in (select max("+((string)valueTable.dateField)+") from "+valueTable.name+" d2 where d2."+((string)valueTable.codeField)+"=d1."+((string)valueTable.codeField)+"))";
-			sql+=" order by "+((string)valueTable.codeField);
+			string sql = "select "+valueData.instTable.codeField+" code,"+valueTable.dateField+" date,"+valueTable.valueField+" value";
+			sql+=" from "+valueData.instTable.name+" left outer join "+valueTable.name+" d1 on "+valueData.instTable.name+"."+valueData.instTable.codeField+" = d1."+valueTable.codeField;
+			sql+=" where (d1."+valueTable.dateField+" is null or d1."+valueTable.dateField+" in (select max("+valueTable.dateField+") from "+valueTable.name+" d2 where d2."+valueTable.codeField+"=d1."+valueTable.codeField+"))";
+			sql+=" order by "+valueTable.codeField;
 			cmd.CommandText = sql;
 			cmd.Connection = conn;
 			SqlDataReader sdr = cmd.ExecuteReader();

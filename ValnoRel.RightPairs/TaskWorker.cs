@@ -81,8 +81,7 @@ namespace ValnoRel.RightPairs
             {
                 return null;
             }
-            Pair p = agent.GetPair((int)o);
-            return p;
+            return agent.GetPair((int)o);
 
         }
 

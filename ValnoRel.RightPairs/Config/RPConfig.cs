@@ -221,12 +221,10 @@ namespace ValnoRel.RightPairs.Config
 
         public XmlElement ToXml(XmlDocument rootDocument)
         {
-            XmlDocument result = rootDocument;
-
-            XmlElement external = result.CreateElement("externalData", rootDocument.DocumentElement.NamespaceURI);
+            XmlElement external = rootDocument.CreateElement("externalData", rootDocument.DocumentElement.NamespaceURI);
             // Created with no namespace, unlike its parent, so when the document has a default
             // namespace the child is written as being outside it.
-            XmlElement src = result.CreateElement("source");
+            XmlElement src = rootDocument.CreateElement("source");
 
             src.InnerText = source.ToString();
 
@@ -299,12 +297,10 @@ namespace ValnoRel.RightPairs.Config
 
         public XmlElement ToXml(XmlDocument rootDocument)
         {
-            XmlDocument result = rootDocument;
-
-            XmlElement pref = result.CreateElement("Preference", rootDocument.DocumentElement.NamespaceURI);
-            XmlElement worker = result.CreateElement("workersPerProcessor", rootDocument.DocumentElement.NamespaceURI);
-            XmlElement defaultValueType = result.CreateElement("defaultValueType", rootDocument.DocumentElement.NamespaceURI);
-            XmlElement defaultMeasure = result.CreateElement("defaultMeasure", rootDocument.DocumentElement.NamespaceURI);
+            XmlElement pref = rootDocument.CreateElement("Preference", rootDocument.DocumentElement.NamespaceURI);
+            XmlElement worker = rootDocument.CreateElement("workersPerProcessor", rootDocument.DocumentElement.NamespaceURI);
+            XmlElement defaultValueType = rootDocument.CreateElement("defaultValueType", rootDocument.DocumentElement.NamespaceURI);
+            XmlElement defaultMeasure = rootDocument.CreateElement("defaultMeasure", rootDocument.DocumentElement.NamespaceURI);
 
             worker.InnerText = this.worker.ToString();
             pref.AppendChild(worker);
@@ -320,7 +316,7 @@ namespace ValnoRel.RightPairs.Config
             XmlElement external = this.externalData.ToXml(rootDocument);
             pref.AppendChild(external);
 
-            XmlElement nod = result.CreateElement("maxNoOfData", rootDocument.DocumentElement.NamespaceURI);
+            XmlElement nod = rootDocument.CreateElement("maxNoOfData", rootDocument.DocumentElement.NamespaceURI);
             nod.InnerText = noOfData.ToString();
             pref.AppendChild(nod);
             return pref;
