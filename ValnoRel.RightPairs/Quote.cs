@@ -174,12 +174,12 @@ namespace ValnoRel.RightPairs
             int mm2 = endDate.Month - 1;
             // Allows up to three attempts over the whole paged download, but only while no quote
             // has been parsed yet.
-            int m = 3;
-            int noQuote = 0;
+            int attempts = 3;
+            int noOfQuotes = 0;
             Uri uri = new Uri(String.Concat("http://finance.yahoo.com/q/hp?s=", ticker.Code, "&a=", mm1.ToString("00"), "&b=", startDate.Day.ToString("00"), "&c=", startDate.Year.ToString("0000"), "&d=", mm2.ToString("00"), "&e=", endDate.Day.ToString("00"), "&f=", endDate.Year.ToString("0000"), "&g=d"));
             bool stop = false;
 
-            while (m-- > 0 && noQuote == 0)
+            while (attempts-- > 0 && noOfQuotes == 0)
             {
                 WebClient c = new WebClient();
                 stop = false;
@@ -208,7 +208,7 @@ namespace ValnoRel.RightPairs
                         }
                         // Counts every parsed row, including duplicates; any row stops further
                         // attempts.
-                        noQuote++;
+                        noOfQuotes++;
                     }
 
 
