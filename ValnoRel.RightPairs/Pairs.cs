@@ -107,7 +107,7 @@ namespace ValnoRel.RightPairs
         /// Only correlation and covariance are computed; any other requested measure is left out of
         /// the result.
         /// </summary>
-        public CalculationResult Calculate(MeasureCollection measures, ValueType valueType, DateTime startDate, int NoOfData)
+        public CalculationResult Calculate(MeasureCollection measures, ValueType valueType, DateTime lastDate, int NoOfData)
         {
             CalculationResult ret = new CalculationResult();
 
@@ -117,7 +117,7 @@ namespace ValnoRel.RightPairs
             {
                 double a, b;
 
-                CalculationResult correlation = Calculation.Correlation(valuePairs, valueType, startDate, NoOfData, out a, out b);
+                CalculationResult correlation = Calculation.Correlation(valuePairs, valueType, lastDate, NoOfData, out a, out b);
                 if (correlation.ContainsKey(Measurement.Covariance)) ret.Add(Measurement.Covariance, correlation[Measurement.Covariance]);
                 if (correlation.ContainsKey(Measurement.Correlation)) ret.Add(Measurement.Correlation, correlation[Measurement.Correlation]);  
                 ret.DataPoints = correlation.DataPoints;

@@ -65,7 +65,7 @@ namespace ValnoRel.RightPairs
                 return false;
 
             int n = 0;
-            int ff = 0;
+            int index = 0;
             // The window starts at index f; for endIndex 9 and noOfData 5, entries 5 through 9 are
             // used.
             int f = endIndex - noOfData + 1;
@@ -77,7 +77,7 @@ namespace ValnoRel.RightPairs
 
             foreach (DateTime dt in Keys)
             {
-                if (ff++ < f) continue;
+                if (index++ < f) continue;
 
                 switch (valueType)
                 {
